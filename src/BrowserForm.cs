@@ -97,7 +97,7 @@ namespace USExitSwitch
             };
             _bar.Controls.Add(Address);
             Star = BarButton("☆", "Bookmark this page", DockStyle.Right, 34);
-            Star.Click += delegate { ToggleBookmark(); };
+            Star.Click += delegate { AddBookmark(); };
             LocationButton = BarButton("My Location", "Where sites see you", DockStyle.Right, 92);
             LocationButton.Click += delegate { ShowLocation(); };
             SettingsButton = BarButton("Settings", "Browser settings", DockStyle.Right, 74);
@@ -376,13 +376,11 @@ namespace USExitSwitch
 
         /* ------------------------------------------------------------ bookmarks */
 
-        /// <summary>The star saves the current page as a bookmark, or removes it when it is one.</summary>
-        private void ToggleBookmark()
+        /// <summary>The star saves the current page as a bookmark, once.</summary>
+        private void AddBookmark()
         {
-            if (Current == null || !Current.Url.StartsWith("http")) return;
-            Bookmark had = _state.Bookmarks.FirstOrDefault(b => b.Url == Current.Url);
-            if (had != null) _state.Bookmarks.Remove(had);
-            else _state.Bookmarks.Add(new Bookmark(Current.Text, Current.Url));
+            if (Current == null || !Current.Url.StartsWith("http") || _state.Bookmarks.Any(b => b.Url == Current.Url)) return;
+            _state.Bookmarks.Add(new Bookmark(Current.Text, Current.Url));
             Store.Save(_state);
             RefreshBookmarks();
             ShowState();
