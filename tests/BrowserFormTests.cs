@@ -36,19 +36,8 @@ namespace USExitSwitch.Tests
         BrowserForm Open(AppState st)
         {
             BrowserForm f = Show(st);
-            Until(() => f.Current != null && f.Current.Url != "");
+            TestEnv.Until(() => f.Current != null && f.Current.Url != "");
             return f;
-        }
-
-        static void Until(Func<bool> done)
-        {
-            Stopwatch w = Stopwatch.StartNew();
-            while (!done())
-            {
-                Assert.True(w.ElapsedMilliseconds < 10000, "timed out");
-                Application.DoEvents();
-                Thread.Sleep(5);
-            }
         }
 
         [Fact]
@@ -57,7 +46,7 @@ namespace USExitSwitch.Tests
             using (new TestEnv())
             using (BrowserForm f = Open(new AppState()))
             {
-                Until(() => f.Current.Text == "New tab");
+                TestEnv.Until(() => f.Current.Text == "New tab");
                 Assert.Equal("", f.Address.Text);
             }
         }
@@ -69,11 +58,11 @@ namespace USExitSwitch.Tests
             using (BrowserForm f = Open(new AppState()))
             {
                 f.Go("weather");
-                Until(() => f.Current.Url == "https://duckduckgo.com/?q=weather");
+                TestEnv.Until(() => f.Current.Url == "https://duckduckgo.com/?q=weather");
                 f.Go("example.com/a");
-                Until(() => f.Address.Text == "https://example.com/a");
+                TestEnv.Until(() => f.Address.Text == "https://example.com/a");
                 f.Back.PerformClick();
-                Until(() => f.Current.Url == "https://duckduckgo.com/?q=weather");
+                TestEnv.Until(() => f.Current.Url == "https://duckduckgo.com/?q=weather");
             }
         }
 
@@ -87,7 +76,7 @@ namespace USExitSwitch.Tests
                 f.Plus.PerformClick();
                 BrowserTab second = f.Current;
                 Assert.Equal(2, f.Tabs.Count);
-                Until(() => second.Text == "New tab");
+                TestEnv.Until(() => second.Text == "New tab");
                 second.Close.PerformClick();
                 Assert.Same(first, f.Current);
                 Assert.Single(f.Tabs);
@@ -102,7 +91,7 @@ namespace USExitSwitch.Tests
             using (BrowserForm f = Open(new AppState()))
             {
                 f.Go("example.com");
-                Until(() => f.Current.Url == "https://example.com/");
+                TestEnv.Until(() => f.Current.Url == "https://example.com/");
                 f.Star.PerformClick();
                 Assert.Equal("https://example.com/", Store.Load().Bookmarks.Single().Url);
             }
@@ -115,7 +104,7 @@ namespace USExitSwitch.Tests
             using (BrowserForm f = Open(new AppState()))
             {
                 f.LocationButton.PerformClick();
-                Until(() => f.Current.Text == "My Location");
+                TestEnv.Until(() => f.Current.Text == "My Location");
             }
         }
 
@@ -140,7 +129,7 @@ namespace USExitSwitch.Tests
                 Assert.Equal("bing", Store.Load().BrowserSearch);
                 Assert.Equal(1.5, f.Current.View.ZoomFactor);
                 f.Go("weather");
-                Until(() => f.Current.Url == "https://www.bing.com/search?q=weather");
+                TestEnv.Until(() => f.Current.Url == "https://www.bing.com/search?q=weather");
             }
         }
 
@@ -153,13 +142,13 @@ namespace USExitSwitch.Tests
                 using (BrowserForm f = Open(st))
                 {
                     f.Go("https://ad.doubleclick.net/x");
-                    Until(() => f.Current.Url == "https://ad.doubleclick.net/x");
+                    TestEnv.Until(() => f.Current.Url == "https://ad.doubleclick.net/x");
                     Assert.Equal(1, f.Current.Blocked);
                     f.Go("example.com");
-                    Until(() => f.Current.Url == "https://example.com/");
+                    TestEnv.Until(() => f.Current.Url == "https://example.com/");
                     st.BrowserNoAdblock = true;
                     f.Go("https://ad.doubleclick.net/y");
-                    Until(() => f.Current.Url == "https://ad.doubleclick.net/y");
+                    TestEnv.Until(() => f.Current.Url == "https://ad.doubleclick.net/y");
                     Assert.Equal(1, f.Current.Blocked);
                 }
             }
@@ -172,7 +161,7 @@ namespace USExitSwitch.Tests
             using (BrowserForm f = Show(new AppState()))
             {
                 f.NavigateExternal("http://127.0.0.1:9/pay");
-                Until(() => f.Current.Url == "http://127.0.0.1:9/pay");
+                TestEnv.Until(() => f.Current.Url == "http://127.0.0.1:9/pay");
                 Assert.Single(f.Tabs);
             }
         }

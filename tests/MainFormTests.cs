@@ -21,11 +21,7 @@ namespace USExitSwitch.Tests
             _env.Dispose();
         }
 
-        static IEnumerable<Control> All(Control c)
-        {
-            foreach (Control k in c.Controls) { yield return k; foreach (Control d in All(k)) yield return d; }
-        }
-        static T Get<T>(Control root, string text = null) where T : Control => All(root).OfType<T>().First(c => text == null || c.Text == text);
+        static T Get<T>(Control root, string text = null) where T : Control => TestEnv.All(root).OfType<T>().First(c => text == null || c.Text == text);
         /// <summary>Brings the button's tab forward first, as a user would: a hidden button does not click.</summary>
         static void Click(Control root, string text)
         {
@@ -33,14 +29,8 @@ namespace USExitSwitch.Tests
             for (Control c = b; c != null; c = c.Parent) if (c is TabPage) ((TabControl)c.Parent).SelectedTab = (TabPage)c;
             b.PerformClick();
         }
-        static bool Said(Form f, string part) => All(f).OfType<Label>().Any(l => l.Text.Contains(part));
+        static bool Said(Form f, string part) => TestEnv.All(f).OfType<Label>().Any(l => l.Text.Contains(part));
         static bool Open<T>() => Application.OpenForms.OfType<T>().Any();
-        static bool Pump(Func<bool> done)
-        {
-            Stopwatch sw = Stopwatch.StartNew();
-            while (!done() && sw.ElapsedMilliseconds < 15000) { Application.DoEvents(); Thread.Sleep(10); }
-            return done();
-        }
 
         static MainForm Show(params string[] urls)
         {
@@ -73,10 +63,10 @@ namespace USExitSwitch.Tests
         public void StartTabIsClampedAndStartFilterFiltersTheVault()
         {
             Program.StartTab = 9; Program.StartFilter = "0.2:";
-            MainForm f = Show("socks5://10.0.0.1:1", "socks5://10.0.0.2:1");
+            MainForm f = Show("socks5://127.0.0.1:1", "socks5://127.0.0.2:1");
             Assert.Equal("Profiles", Get<TabControl>(f).SelectedTab.Text);
             ListView vault = Get<ListView>(Get<TabPage>(f, "Vault"));
-            Assert.Equal("socks5://10.0.0.2:1", vault.Items.Cast<ListViewItem>().Single().Text);
+            Assert.Equal("socks5://127.0.0.2:1", vault.Items.Cast<ListViewItem>().Single().Text);
         }
 
         [Fact]
@@ -122,7 +112,7 @@ namespace USExitSwitch.Tests
         {
             MainForm f = Show(Dead);
             Click(f, "Test");
-            Assert.True(Pump(() => Store.Load().Proxies[0].Checks == 1));
+            TestEnv.Until(() => Store.Load().Proxies[0].Checks == 1);
             ProxyEntry e = Store.Load().Proxies[0];
             Assert.Equal("dead", e.Status);
             Assert.Equal(0, e.Oks);
@@ -147,7 +137,7 @@ namespace USExitSwitch.Tests
             Answer("key-1");
             Click(f, "Webshare");
             Assert.Equal("key-1", Store.Load().WebshareApiKey);
-            Assert.True(Pump(() => Said(f, "Webshare: ")));
+            TestEnv.Until(() => Said(f, "Webshare: "));
         }
 
         [Fact]
@@ -181,9 +171,9 @@ namespace USExitSwitch.Tests
             f.WindowState = FormWindowState.Minimized;
             f.Hide();
             new Thread(f.ShowFromSecondLaunch).Start();
-            Assert.True(Pump(() => f.Visible && f.WindowState == FormWindowState.Normal));
+            TestEnv.Until(() => f.Visible && f.WindowState == FormWindowState.Normal);
             new Thread(f.OpenBrowserFromSecondLaunch).Start();
-            Assert.True(Pump(() => Open<BrowserForm>()));
+            TestEnv.Until(() => Open<BrowserForm>());
         }
 
         [Fact]
@@ -191,10 +181,10 @@ namespace USExitSwitch.Tests
         {
             Program.BrowserOnly = Program.OpenBrowserOnStart = true;
             MainForm f = Show();
-            Assert.True(Pump(() => Open<BrowserForm>()));
+            TestEnv.Until(() => Open<BrowserForm>());
             Assert.False(f.Visible);
             Application.OpenForms.OfType<BrowserForm>().First().Close();
-            Assert.True(Pump(() => f.IsDisposed));
+            TestEnv.Until(() => f.IsDisposed);
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -8,13 +9,6 @@ using Xunit;
 
 namespace USExitSwitch.Tests
 {
-    /// <summary>The vendor stand-in, in-process at the tests' VendorServer address (App.config).</summary>
-    public sealed class VendorFixture : IDisposable
-    {
-        public readonly VendorServer.Server Server = new VendorServer.Server(AppDomain.CurrentDomain.BaseDirectory).Start(18790);
-        public void Dispose() { Server.Stop(); }
-    }
-
     public class ShopTests : IClassFixture<VendorFixture>
     {
         readonly VendorServer.Server _vendor;
@@ -28,23 +22,7 @@ namespace USExitSwitch.Tests
             return st;
         }
 
-        static IEnumerable<Control> All(Control c)
-        {
-            foreach (Control k in c.Controls)
-            {
-                yield return k;
-                foreach (Control d in All(k)) yield return d;
-            }
-        }
-
-        static List<string> Texts(Control c) { return All(c).Select(k => k.Text).ToList(); }
-
-        static void Pump(Func<bool> done)
-        {
-            DateTime end = DateTime.Now.AddSeconds(10);
-            while (!done() && DateTime.Now < end) { Application.DoEvents(); Thread.Sleep(20); }
-            Assert.True(done());
-        }
+        static List<string> Texts(Control c) { return TestEnv.All(c).Select(k => k.Text).ToList(); }
 
         [Fact]
         public void StoreFormShowsTheServersProductsAndBalance()
@@ -57,7 +35,7 @@ namespace USExitSwitch.Tests
                 {
                     f.Show();
                     // The built-in fallback cards all read "Instant delivery"; stock counts come only from the server.
-                    Pump(() => Texts(f).Any(t => t.EndsWith(" in stock")));
+                    TestEnv.Until(() => Texts(f).Any(t => t.EndsWith(" in stock")));
                     Assert.Contains("Sold out", Texts(f));
                     Assert.Equal(0, st.WalletCents);
                     Assert.Contains("$0.00", Texts(f));
@@ -117,11 +95,29 @@ namespace USExitSwitch.Tests
                     Assert.Equal(expires, exit.Expires);
 
                     f.Show();
-                    All(f).OfType<TabControl>().Single().SelectedIndex = 2;
-                    ListViewItem row = All(f).OfType<ListView>().Single().Items.Cast<ListViewItem>().Single();
+                    TestEnv.All(f).OfType<TabControl>().Single().SelectedIndex = 2;
+                    ListViewItem row = TestEnv.All(f).OfType<ListView>().Single().Items.Cast<ListViewItem>().Single();
                     Assert.Equal(order.Id, row.Text);
                     Assert.Equal("Dedicated SOCKS5", row.SubItems[1].Text);
                     Assert.Equal("US", row.SubItems[2].Text);
+                }
+            }
+        }
+
+        [Fact]
+        public void AddFundsOpensThePaymentPageInTheBrowserWindow()
+        {
+            using (new TestEnv())
+            using (StoreForm f = new StoreForm(NewUser(), 1))
+            {
+                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                f.Show();
+                TestEnv.All(f).OfType<Button>().First(b => b.Text == "Add").PerformClick();
+                TestEnv.Until(() => Application.OpenForms.OfType<BrowserForm>().Any(b => b.Current != null && b.Current.Url.StartsWith("http://127.0.0.1:18790/pay/")));
+                foreach (BrowserForm b in Application.OpenForms.OfType<BrowserForm>().ToList())
+                {
+                    b.Dispose();
+                    Directory.Delete(b.DataDir, true);
                 }
             }
         }
@@ -137,8 +133,8 @@ namespace USExitSwitch.Tests
                 using (StoreForm f = new StoreForm(st, 1))
                 {
                     f.Show();
-                    TextBox box = All(f).OfType<TextBox>().Single();
-                    Button redeem = All(f).OfType<Button>().Single(b => b.Text == "Redeem");
+                    TextBox box = TestEnv.All(f).OfType<TextBox>().Single();
+                    Button redeem = TestEnv.All(f).OfType<Button>().Single(b => b.Text == "Redeem");
 
                     redeem.PerformClick();
                     Assert.Contains("Enter a top-up code first.", Texts(f));
