@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Windows.Forms;
 using Xunit;
 
 namespace USExitSwitch.Tests
@@ -38,6 +40,21 @@ namespace USExitSwitch.Tests
             Assert.False(License.TryValidate("zzzz-0000-0000-0000-0000-0000-0000", out until, out why));
             Assert.Contains("check value", why);
             Assert.False(License.IsActive(new AppState { LicenseKey = "ZZZZ-0000-0000-0000-0000-0000-0000", LicenseUntil = "2999-01-01" }));
+        }
+
+        [Fact]
+        public void ActivationShowsWhyAndStaysOpenOnABadKey()
+        {
+            using (new TestEnv())
+            using (ActivationForm f = new ActivationForm(new AppState()))
+            {
+                f.Show();
+                TestEnv.All(f).OfType<TextBox>().Single().Text = "ABCD-EFGH-JKMN-PQRS-TVWX-YZ01-2345";
+                TestEnv.All(f).OfType<Button>().Single(b => b.Text == "Activate").PerformClick();
+                Assert.Contains(TestEnv.All(f).OfType<Label>(), l => l.Text.StartsWith("Invalid: the check value"));
+                Assert.True(f.Visible);
+                Assert.Equal("", Store.Load().LicenseKey);
+            }
         }
     }
 }
