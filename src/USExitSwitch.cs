@@ -98,7 +98,12 @@ namespace USExitSwitch
             // swallowed and cleanup runs at once.
             if (args.Length > 2 && args[0] == "--watch")
             {
-                try { System.Diagnostics.Process.GetProcessById(int.Parse(args[1])).WaitForExit(); }
+                try
+                {
+                    // Polled: under Mono WaitForExit returns at once for a process that is not our child.
+                    System.Diagnostics.Process watched = System.Diagnostics.Process.GetProcessById(int.Parse(args[1]));
+                    while (!watched.HasExited) System.Threading.Thread.Sleep(500);
+                }
                 catch { }
                 MKBrowser.CleanupDirectory(args[2]);
                 return;

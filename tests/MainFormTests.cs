@@ -131,13 +131,16 @@ namespace USExitSwitch.Tests
         }
 
         [Fact]
-        public void WebshareKeepsTheKeyAndShowsTheError()
+        public void WebshareKeepsTheKeyShowsTheErrorAndTakesANewKey()
         {
             MainForm f = Show();
             Answer("key-1");
             Click(f, "Webshare");
             Assert.Equal("key-1", Store.Load().WebshareApiKey);
             TestEnv.Until(() => Said(f, "Webshare: "));
+            Answer("key-2");
+            Click(f, "Webshare");
+            Assert.Equal("key-2", Store.Load().WebshareApiKey);
         }
 
         [Fact]
