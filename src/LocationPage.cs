@@ -188,7 +188,7 @@ function render(data, tzInfo, leaks){
   if (dc) { flags++; badges += badge('datacenter IP', 'warn'); }
   if (leakList.length) { flags++; badges += badge('webrtc leak', 'bad'); }
   if (!ipTz) { badges += badge('no timezone data', 'warn'); }
-  if (flags === 0) badges = badge('clean signals', 'ok') + badge('residential-looking', 'ok');
+  if (flags === 0 && ipTz) badges = badge('clean signals', 'ok') + badge('residential-looking', 'ok');
   else if (flags >= 2) badges = badge('flagged', 'bad') + badges;
   else badges = badge('check hints', 'warn') + badges;
   $('verdict').innerHTML = badges;

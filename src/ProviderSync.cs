@@ -76,6 +76,7 @@ namespace USExitSwitch
                 if (hr != null)
                 {
                     int code = (int)hr.StatusCode;
+                    hr.Close();
                     // A 403 gets the same message as a 401.
                     if (code == 401 || code == 403)
                         error = "The API key was rejected (401). Copy it again from Webshare > Settings > API.";

@@ -12,14 +12,13 @@ namespace USExitSwitch
         ///
         /// RouteDomains holds one domain per line. Mode "only" routes exactly those
         /// through the active exit; any other mode routes every site through it and
-        /// sends the listed domains DIRECT. Mode "off" or an empty list removes the file.
+        /// sends the listed domains DIRECT. Mode "off", or "only" with an empty list, removes the file.
         /// </summary>
         public static void WritePac(AppState st)
         {
             List<string> doms = ParseDomains(st.RouteDomains);
-            // An empty list removes the file in every mode, so "route everything" also needs at
-            // least one domain listed.
-            if (st.RouteMode == "off" || doms.Count == 0)
+            // Any other mode with an empty list still routes every site through the exit.
+            if (st.RouteMode == "off" || (st.RouteMode == "only" && doms.Count == 0))
             {
                 try { if (System.IO.File.Exists(Paths.PacFile)) System.IO.File.Delete(Paths.PacFile); }
                 catch { }
@@ -76,12 +75,13 @@ namespace USExitSwitch
             return outList.Distinct().ToList();
         }
 
-        /// <summary>PAC proxy token for a proxy url: "SOCKS5 host:port" for socks schemes, "PROXY host:port" otherwise.</summary>
+        /// <summary>PAC proxy token for a proxy url: "SOCKS host:port" for socks4, "SOCKS5 host:port" for other socks schemes, "PROXY host:port" otherwise.</summary>
         public static string PacProxyFor(string url)
         {
             string scheme, hostPort;
             Util.SplitProxy(url, out scheme, out hostPort);
-            // Any scheme starting with "socks", socks4 included, becomes SOCKS5.
+            // socks4 and socks4a exits get PAC's SOCKS (version 4); any other socks scheme becomes SOCKS5.
+            if (scheme.StartsWith("socks4")) return "SOCKS " + hostPort;
             if (scheme.StartsWith("socks")) return "SOCKS5 " + hostPort;
             return "PROXY " + hostPort;
         }

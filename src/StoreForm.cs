@@ -61,6 +61,8 @@ namespace USExitSwitch
             {
                 if (_tabs.SelectedIndex == 2) LoadOrders();
             };
+            // The start tab was chosen before the handler existed, so the Orders tab is filled here.
+            if (_tabs.SelectedIndex == 2) LoadOrders();
             Controls.Add(_tabs);
 
             // This is a Windows Forms timer, so Tick fires on the UI thread; the poll itself runs
@@ -97,7 +99,10 @@ namespace USExitSwitch
         private void FillStoreTab()
         {
             TabPage page = _storePage;
+            // The old cards are disposed as well as removed, so their window handles are freed.
+            Control[] old = page.Controls.Cast<Control>().ToArray();
             page.Controls.Clear();
+            foreach (Control c in old) c.Dispose();
             page.BackColor = Bg;
             page.ForeColor = Txt;
             page.Padding = new Padding(18, 12, 18, 8);
@@ -580,31 +585,43 @@ namespace USExitSwitch
                 string expires;
                 int balance;
                 // Shop.Buy runs on a pool thread. Every change to controls and to _state happens
-                // inside BeginInvoke, on the UI thread.
+                // inside BeginInvoke, on the UI thread, unless the window is already gone.
                 bool ok = Shop.Buy(_state, captured.id, out proxy, out country, out label, out expires, out balance, out error);
-                BeginInvoke(new Action(delegate
+                try
                 {
-                    _busy = false;
-                    // The store cards may have been rebuilt by FillStoreTab while the purchase was
-                    // running, which removes this button from the page, so it is only touched
-                    // while it is not disposed.
-                    if (button != null && !button.IsDisposed) { button.Enabled = true; button.Text = previous; }
-                    if (!ok)
+                    BeginInvoke(new Action(delegate
                     {
-                        MessageBox.Show(this, error, "Not completed", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                        return;
-                    }
+                        _busy = false;
+                        // The store cards may have been rebuilt by FillStoreTab while the purchase was
+                        // running, which removes this button from the page, so it is only touched
+                        // while it is not disposed.
+                        if (button != null && !button.IsDisposed) { button.Enabled = true; button.Text = previous; }
+                        if (!ok)
+                        {
+                            MessageBox.Show(this, error, "Not completed", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                            return;
+                        }
+                        AddManagedExit(proxy, country, label, expires);
+                        // A negative balance means none was reported, and the cached value is kept.
+                        // The new exit and any new balance are written with one Save.
+                        if (balance >= 0) _state.WalletCents = balance;
+                        Store.Save(_state);
+                        RefreshBalance();
+                        // Reloads the catalog so stock counts reflect the purchase; this rebuilds the
+                        // store tab.
+                        RefreshStock();
+                        MessageBox.Show(this, label + " added to your Vault. Open the Switch tab and press ON to use it.", "Done", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    }));
+                }
+                catch (InvalidOperationException)
+                {
+                    // The window closed while the purchase ran, so BeginInvoke has no handle to
+                    // run on: the paid exit and the new balance are still kept, here.
+                    if (!ok) return;
                     AddManagedExit(proxy, country, label, expires);
-                    // A negative balance means none was reported, and the cached value is kept.
-                    // The new exit and any new balance are written with one Save.
                     if (balance >= 0) _state.WalletCents = balance;
                     Store.Save(_state);
-                    RefreshBalance();
-                    // Reloads the catalog so stock counts reflect the purchase; this rebuilds the
-                    // store tab.
-                    RefreshStock();
-                    MessageBox.Show(this, label + " added to your Vault. Open the Switch tab and press ON to use it.", "Done", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                }));
+                }
             });
         }
 

@@ -337,8 +337,9 @@ namespace USExitSwitch
                     {
                         string country = args.Length > 1 ? args[1] : "us";
                         // The defaults are country "us", 5 results and no site. A non-numeric
-                        // count makes int.Parse throw.
-                        int count = args.Length > 2 ? int.Parse(args[2]) : 5;
+                        // count prints the usage.
+                        int count = 5;
+                        if (args.Length > 2 && !int.TryParse(args[2], out count)) { Console.WriteLine("usage: --find <cc> <n> [site]"); break; }
                         string site = args.Length > 3 ? args[3] : null;
                         var found = Discovery.FindBest(country, count, site, m => Console.WriteLine(m));
                         foreach (ProxyEntry p in found)

@@ -105,6 +105,11 @@ namespace USExitSwitch.Tests
             Assert.Equal("stripe.com\npaypal.com", Store.Load().RouteDomains);
             Assert.Contains("\"stripe.com\",\"paypal.com\"", File.ReadAllText(Paths.PacFile));
             Assert.True(Said(f, Paths.PacFile));
+            // skip with nothing listed sends every site through the exit, so the PAC file stays.
+            Get<ComboBox>(page).SelectedItem = "skip";
+            Get<TextBox>(page).Text = "";
+            Click(page, "Apply");
+            Assert.Contains("var list = [];", File.ReadAllText(Paths.PacFile));
         }
 
         [Fact]

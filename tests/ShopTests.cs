@@ -101,6 +101,29 @@ namespace USExitSwitch.Tests
                     Assert.Equal("Dedicated SOCKS5", row.SubItems[1].Text);
                     Assert.Equal("US", row.SubItems[2].Text);
                 }
+                // Opened on the Orders tab, the list is filled without a tab change.
+                using (StoreForm f = new StoreForm(st, 2))
+                {
+                    f.Show();
+                    Assert.Single(TestEnv.All(f).OfType<ListView>().Single().Items);
+                }
+
+                // A purchase still running when the window closes keeps its exit and balance.
+                StoreForm g = new StoreForm(st, 0);
+                g.Show();
+                TestEnv.Until(() => Texts(g).Any(t => t.EndsWith(" in stock")));
+                System.Windows.Forms.Timer yes = new System.Windows.Forms.Timer { Interval = 50 };
+                yes.Tick += delegate { foreach (Form m in Application.OpenForms.Cast<Form>().Where(m => m.Text == "Confirm purchase").ToList()) m.DialogResult = DialogResult.Yes; };
+                yes.Start();
+                // The stand-in answers under this lock, so the purchase is still waiting when the window closes.
+                lock (_vendor)
+                {
+                    TestEnv.All(g).OfType<Button>().First(b => b.Text == "Buy" && b.Enabled).PerformClick();
+                    yes.Dispose();
+                    g.Close();
+                }
+                TestEnv.Until(() => Store.Load().Proxies.Count == 2);
+                Assert.True(Store.Load().WalletCents < 750);
             }
         }
 
