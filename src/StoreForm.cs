@@ -207,7 +207,6 @@ namespace USExitSwitch
             row.Location = new Point(2, y + 46);
             row.Size = new Size(784, 1);
 
-            int rows = 0;
             int count = 0;
             foreach (Shop.Product p in ProductsOf(kind))
             {
@@ -217,7 +216,7 @@ namespace USExitSwitch
             // Two cards fit per row: 384 wide plus 4+4 margin is 392, and 2 × 392 = 784. The row
             // count is rounded up, so 3 products give 2 rows and a height of 2 × 108 + 6 = 222. An
             // empty section still reserves one row (114).
-            rows = Math.Max(1, (count + 1) / 2);
+            int rows = Math.Max(1, (count + 1) / 2);
             row.Size = new Size(784, rows * 108 + 6);
             scroll.Controls.Add(row);
 
@@ -363,8 +362,7 @@ namespace USExitSwitch
                 buy.ForeColor = Muted;
                 buy.Text = "Sold out";
             }
-            Shop.Product captured = p;
-            buy.Click += delegate { Buy(captured, buy); };
+            buy.Click += delegate { Buy(p, buy); };
             box.Controls.Add(buy);
             return box;
         }
@@ -501,8 +499,7 @@ namespace USExitSwitch
             add.ForeColor = Accent;
             add.Font = new Font("Segoe UI Semibold", 9f);
             add.Cursor = Cursors.Hand;
-            int captured = cents;
-            add.Click += delegate { StartTopUp(captured, add); };
+            add.Click += delegate { StartTopUp(cents, add); };
             box.Controls.Add(add);
             return box;
         }
@@ -574,7 +571,6 @@ namespace USExitSwitch
             button.Enabled = false;
             string previous = button.Text;
             button.Text = "...";
-            Shop.Product captured = p;
 
             Task.Run(delegate
             {
@@ -586,7 +582,7 @@ namespace USExitSwitch
                 int balance;
                 // Shop.Buy runs on a pool thread. Every change to controls and to _state happens
                 // inside BeginInvoke, on the UI thread, unless the window is already gone.
-                bool ok = Shop.Buy(_state, captured.id, out proxy, out country, out label, out expires, out balance, out error);
+                bool ok = Shop.Buy(_state, p.id, out proxy, out country, out label, out expires, out balance, out error);
                 try
                 {
                     BeginInvoke(new Action(delegate
@@ -816,8 +812,8 @@ namespace USExitSwitch
             /// Fill and Border are plain fields, so changing them after the panel is shown needs an
             /// Invalidate to take effect.
             /// </summary>
-            public Color Fill = Color.FromArgb(23, 27, 36);
-            public Color Border = Color.FromArgb(42, 50, 64);
+            public Color Fill = Card;
+            public Color Border = Line;
             private readonly int _radius = 12;
 
             public RoundPanel()
@@ -827,7 +823,7 @@ namespace USExitSwitch
                 // exposed strip.
                 SetStyle(ControlStyles.OptimizedDoubleBuffer | ControlStyles.AllPaintingInWmPaint | ControlStyles.ResizeRedraw | ControlStyles.UserPaint, true);
                 // Matches the page background so the area outside the rounded corners blends in.
-                BackColor = Color.FromArgb(16, 18, 23);
+                BackColor = Bg;
             }
 
             private System.Drawing.Drawing2D.GraphicsPath Path()
