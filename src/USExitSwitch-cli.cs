@@ -125,17 +125,17 @@ namespace USExitSwitch
             BackColor = Color.FromArgb(18, 20, 26); ForeColor = Color.FromArgb(232, 236, 244);
             Font = new Font("Segoe UI", 9f);
 
-            Label t = new Label { Text = "Browser settings", Font = new Font("Segoe UI Semibold", 12f), AutoSize = true, Location = new Point(18, 16) };
-            Controls.Add(t);
+            Label title = new Label { Text = "Browser settings", Font = new Font("Segoe UI Semibold", 12f), AutoSize = true, Location = new Point(18, 16) };
+            Controls.Add(title);
 
-            Label l1 = new Label { Text = "Search engine", ForeColor = Color.FromArgb(148, 158, 176), AutoSize = true, Location = new Point(20, 60) };
-            Controls.Add(l1);
+            Label engineLabel = new Label { Text = "Search engine", ForeColor = Color.FromArgb(148, 158, 176), AutoSize = true, Location = new Point(20, 60) };
+            Controls.Add(engineLabel);
             _engine = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Location = new Point(150, 56), Width = 180, BackColor = Color.FromArgb(28, 32, 41), ForeColor = Color.FromArgb(232, 236, 244), FlatStyle = FlatStyle.Flat };
             _engine.Items.AddRange(new object[] { "DuckDuckGo", "Bing", "Brave", "Google" });
             Controls.Add(_engine);
 
-            Label l2 = new Label { Text = "Home page", ForeColor = Color.FromArgb(148, 158, 176), AutoSize = true, Location = new Point(20, 96) };
-            Controls.Add(l2);
+            Label homeLabel = new Label { Text = "Home page", ForeColor = Color.FromArgb(148, 158, 176), AutoSize = true, Location = new Point(20, 96) };
+            Controls.Add(homeLabel);
             _home = new TextBox { Location = new Point(150, 92), Width = 280, BackColor = Color.FromArgb(28, 32, 41), ForeColor = Color.FromArgb(232, 236, 244), BorderStyle = BorderStyle.FixedSingle };
             Controls.Add(_home);
             Label hint = new Label { Text = "(leave empty to use the CALNELIA start page)", ForeColor = Color.FromArgb(120, 130, 146), AutoSize = true, Location = new Point(150, 116) };
@@ -148,15 +148,15 @@ namespace USExitSwitch
             _adblock = new CheckBox { Text = "Block ads and trackers (recommended)", AutoSize = true, Location = new Point(20, 206) };
             Controls.Add(_adblock);
 
-            Label lz = new Label { Text = "Page zoom %", ForeColor = Color.FromArgb(148, 158, 176), AutoSize = true, Location = new Point(20, 242) };
-            Controls.Add(lz);
+            Label zoomLabel = new Label { Text = "Page zoom %", ForeColor = Color.FromArgb(148, 158, 176), AutoSize = true, Location = new Point(20, 242) };
+            Controls.Add(zoomLabel);
             _zoom = new NumericUpDown { Minimum = 50, Maximum = 200, Increment = 10, Location = new Point(150, 238), Width = 70, BackColor = Color.FromArgb(28, 32, 41), ForeColor = Color.FromArgb(232, 236, 244), BorderStyle = BorderStyle.FixedSingle };
             Controls.Add(_zoom);
 
             Label priv = new Label { Text = "Cookies, history and cache are always discarded when the window closes.", ForeColor = Color.FromArgb(120, 130, 146), AutoSize = false, Size = new Size(410, 34), Location = new Point(20, 316) };
             Controls.Add(priv);
-            Label lt = new Label { Text = "Theme", ForeColor = Color.FromArgb(148, 158, 176), AutoSize = true, Location = new Point(20, 282) };
-            Controls.Add(lt);
+            Label themeLabel = new Label { Text = "Theme", ForeColor = Color.FromArgb(148, 158, 176), AutoSize = true, Location = new Point(20, 282) };
+            Controls.Add(themeLabel);
             _theme = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Location = new Point(150, 278), Width = 180, BackColor = Color.FromArgb(28, 32, 41), ForeColor = Color.FromArgb(232, 236, 244), FlatStyle = FlatStyle.Flat };
             _theme.Items.AddRange(new object[] { "Dark (black)", "Light (white)" });
             Controls.Add(_theme);
