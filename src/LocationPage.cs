@@ -150,7 +150,6 @@ async function webrtc(){
 }
 
 function render(data, tzInfo, leaks){
-  var ip = data.ip || (data.ip || '');
   if (data.ip) setText('ip', data.ip);
   var cc = data.country_code || data.country || '';
   setText('country', data.country || cc);
