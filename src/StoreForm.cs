@@ -583,6 +583,14 @@ namespace USExitSwitch
                 // Shop.Buy runs on a pool thread. Every change to controls and to _state happens
                 // inside BeginInvoke, on the UI thread, unless the window is already gone.
                 bool ok = Shop.Buy(_state, p.id, out proxy, out country, out label, out expires, out balance, out error);
+                void KeepPurchase()
+                {
+                    AddManagedExit(proxy, country, label, expires);
+                    // A negative balance means none was reported, and the cached value is kept.
+                    // The new exit and any new balance are written with one Save.
+                    if (balance >= 0) _state.WalletCents = balance;
+                    Store.Save(_state);
+                }
                 try
                 {
                     BeginInvoke(new Action(delegate
@@ -597,11 +605,7 @@ namespace USExitSwitch
                             MessageBox.Show(this, error, "Not completed", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                             return;
                         }
-                        AddManagedExit(proxy, country, label, expires);
-                        // A negative balance means none was reported, and the cached value is kept.
-                        // The new exit and any new balance are written with one Save.
-                        if (balance >= 0) _state.WalletCents = balance;
-                        Store.Save(_state);
+                        KeepPurchase();
                         RefreshBalance();
                         // Reloads the catalog so stock counts reflect the purchase; this rebuilds the
                         // store tab.
@@ -613,10 +617,7 @@ namespace USExitSwitch
                 {
                     // The window closed while the purchase ran, so BeginInvoke has no handle to
                     // run on: the paid exit and the new balance are still kept, here.
-                    if (!ok) return;
-                    AddManagedExit(proxy, country, label, expires);
-                    if (balance >= 0) _state.WalletCents = balance;
-                    Store.Save(_state);
+                    if (ok) KeepPurchase();
                 }
             });
         }
