@@ -39,6 +39,12 @@ namespace USExitSwitch
             }
         }
 
+        /// <summary>True when this process runs a relay for this url.</summary>
+        public static bool IsRunning(string proxyUrl)
+        {
+            lock (Running) return !string.IsNullOrEmpty(proxyUrl) && Running.ContainsKey(proxyUrl);
+        }
+
         static void Accept(TcpListener l, Uri up)
         {
             try

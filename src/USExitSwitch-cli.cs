@@ -234,6 +234,21 @@ namespace USExitSwitch
             return false;
         }
 
+        /// <summary>
+        /// A relay's threads live in this process, so when the browser pid goes through one, this
+        /// stays until that browser has ended. Polled, as --watch does.
+        /// </summary>
+        private static void StayWhileRelayed(string proxyUrl, int pid)
+        {
+            if (pid <= 0 || !LocalRelay.IsRunning(proxyUrl)) return;
+            try
+            {
+                Process browser = Process.GetProcessById(pid);
+                while (!browser.HasExited) System.Threading.Thread.Sleep(500);
+            }
+            catch { }
+        }
+
         private static void Uninstall()
         {
             // The system proxy is turned off before any files are removed.
@@ -363,6 +378,7 @@ namespace USExitSwitch
                         st.Profiles.Add(prof);
                         Store.Save(st);
                         Console.WriteLine("profile=" + prof.Name + " pid=" + pid + " port=" + prof.Port + " dir=" + Browsers.ProfileDir(prof));
+                        StayWhileRelayed(prof.ProxyUrl, pid);
                         break;
                     }
                 case "--license":
@@ -420,8 +436,10 @@ namespace USExitSwitch
                 case "--browser":
                     {
                         string cdp;
-                        int pid = MKBrowser.Launch(Store.Load(), out cdp);
+                        AppState st = Store.Load();
+                        int pid = MKBrowser.Launch(st, out cdp);
                         Console.WriteLine(cdp + (pid > 0 ? (" pid=" + pid + " dir=" + MKBrowser.LastDir) : ""));
+                        StayWhileRelayed(st.Enabled ? st.ActiveUrl : "", pid);
                         break;
                     }
                 case "--uninstall":
