@@ -191,6 +191,16 @@ namespace USExitSwitch
             return pid;
         }
 
+        /// <summary>
+        /// Returns once process pid has ended; throws when there is no such process. Polled: under
+        /// Mono WaitForExit returns at once for a process that is not our child.
+        /// </summary>
+        public static void WaitForExit(int pid)
+        {
+            Process watched = Process.GetProcessById(pid);
+            while (!watched.HasExited) Thread.Sleep(500);
+        }
+
         /// <summary>Deletes dir and all in it, retrying while files are still held; a missing folder is no error.</summary>
         public static void CleanupDirectory(string dir)
         {

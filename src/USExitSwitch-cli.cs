@@ -236,16 +236,12 @@ namespace USExitSwitch
 
         /// <summary>
         /// A relay's threads live in this process, so when the browser pid goes through one, this
-        /// stays until that browser has ended. Polled, as --watch does.
+        /// stays until that browser has ended, as --watch waits for it.
         /// </summary>
         private static void StayWhileRelayed(string proxyUrl, int pid)
         {
             if (pid <= 0 || !LocalRelay.IsRunning(proxyUrl)) return;
-            try
-            {
-                Process browser = Process.GetProcessById(pid);
-                while (!browser.HasExited) System.Threading.Thread.Sleep(500);
-            }
+            try { MKBrowser.WaitForExit(pid); }
             catch { }
         }
 

@@ -98,12 +98,7 @@ namespace USExitSwitch
             // swallowed and cleanup runs at once.
             if (args.Length > 2 && args[0] == "--watch")
             {
-                try
-                {
-                    // Polled: under Mono WaitForExit returns at once for a process that is not our child.
-                    System.Diagnostics.Process watched = System.Diagnostics.Process.GetProcessById(int.Parse(args[1]));
-                    while (!watched.HasExited) System.Threading.Thread.Sleep(500);
-                }
+                try { MKBrowser.WaitForExit(int.Parse(args[1])); }
                 catch { }
                 MKBrowser.CleanupDirectory(args[2]);
                 return;
